@@ -1,0 +1,14 @@
+namespace Torravio.Mobile.Inventura
+{
+    public delegate void BarcodeReaDelegate(Barcode barcode);
+    /// <summary>
+    /// Readers raise BarcodeRead per scan; Pause and Resume let a page stop and restart delivery
+    /// without unsubscribing.
+    /// </summary>
+    public interface IBarcodeReaderService
+    {
+        event BarcodeReaDelegate BarcodeRead;
+        void Pause();
+        void Resume();
+    }
+}

@@ -1,0 +1,25 @@
+using Android.Media;
+
+namespace Torravio.Mobile.Inventura.Droid
+{
+    public class BeepingService : IBeeping
+    {
+        /// <summary>
+        /// One shared generator at full volume on the notification stream.
+        /// </summary>
+        static ToneGenerator toneGen1 = new ToneGenerator(Android.Media.Stream.Notification, 100);
+        public void Beep(int number, bool warning)
+        {
+            try
+            {
+                var sound = warning ? Android.Media.Tone.CdmaReorder : Android.Media.Tone.CdmaAlertCallGuard;
+                var time = warning ? 500 : 250;
+
+                // The tone lasts number times 250 ms, or 500 ms for warnings; three warning beeps
+                // give 1500 ms.
+                toneGen1.StartTone(sound, number * time);
+            }
+            catch { }
+        }
+    }
+}
