@@ -18,3 +18,13 @@ public sealed record TokenResponse(string AccessToken, string Jti, DateTime Expi
 /// </summary>
 public sealed record StepUpResponse(string AccessToken, DateTime? ExpiresAt, bool MfaRequired, string? MfaChallengeId = null);
 public sealed record AuthenticateResponse(string AccessToken, string Jti, DateTime? ExpiresAt, bool MfaRequired, string? MfaChallengeId = null);
+/// <summary>
+/// One database the user may open; LastLoginAt is in UTC, SlotNumber is the planet slot (0 test, negative dev).
+/// </summary>
+public sealed record DatabaseResponse(string Name, bool OnPlanet, int SlotNumber, bool UpdatingNow, bool IsOpenable, DateTime? LastLoginAt = null);
+public sealed record SessionHeartbeatResponse(DateTime ExpiresAt);
+public sealed record SessionEndResponse(bool Ended);
+/// <summary>
+/// Error body of a failed answer; Error is the text shown to the user.
+/// </summary>
+public sealed record ErrorResponse(string Error);

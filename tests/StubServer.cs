@@ -1,0 +1,20 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Torravio.Stubs.Servers;
+
+namespace Torravio.Tests;
+
+/// <summary>The stand-in servers of stubs/Servers, started once for the whole test run on a free port.</summary>
+public static class StubServer
+{
+    private static readonly Lazy<string> Started = new(() =>
+    {
+        var app = StubServers.Create(["--urls", "http://127.0.0.1:0"]);
+        app.StartAsync().GetAwaiter().GetResult();
+        return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/";
+    });
+
+    public static string Url => Started.Value;
+}
