@@ -17,4 +17,8 @@ public static class StubServer
     });
 
     public static string Url => Started.Value;
+
+    /// <summary>The first requests wait for the server's start and JIT: give renders more than bUnit's one second.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void LongerWaits() => Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
 }
