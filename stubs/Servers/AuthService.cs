@@ -185,7 +185,7 @@ public static class AuthService
         });
 
         app.MapPost("api/v1/session/end", (HttpRequest request) =>
-            Bearer(request) is { Info.Database: not null } session && Tokens.TryRemove(session.Token, out _)
+            Bearer(request) is { } session && Tokens.TryRemove(session.Token, out _)
                 ? Results.Ok(new { ended = true })
                 : Error(401, "Session neexistuje nebo vypršela."));
     }

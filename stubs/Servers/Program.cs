@@ -20,6 +20,8 @@ namespace Torravio.Stubs.Servers
             var app = builder.Build();
             dataDir ??= Path.Combine(AppContext.BaseDirectory, "data");
             AuthService.Map(app, dataDir);
+            LauncherRoutes.Map(app, dataDir);
+            UpdateService.Map(app, dataDir);
             return app;
         }
     }

@@ -52,9 +52,8 @@ public class TorravioLoginTests : BunitContext
         WaitIdle(cut, ".ax-login-db-list");
         Assert.Equal(5, cut.FindAll(".ax-login-db-row").Count);
         cut.Find("#ax-database-search").Input("planeta 1");
-        var row = Assert.Single(cut.FindAll(".ax-login-db-row"));
-        Assert.Contains("sklad", row.TextContent);
-        row.Click();
+        cut.WaitForAssertion(() => Assert.Contains("sklad", Assert.Single(cut.FindAll(".ax-login-db-row")).TextContent));
+        cut.Find(".ax-login-db-row").Click();
 
         cut.WaitForAssertion(() => Assert.Equal("sklad", Assert.Single(_loggedIn).Database));
     }
@@ -102,7 +101,7 @@ public class TorravioLoginTests : BunitContext
 
         cut.Find(".ax-login-back").Click();
 
-        Assert.Empty(cut.FindAll(".ax-login-db-list"));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".ax-login-db-list")));
         Assert.Equal("", cut.Find("#ax-password").GetAttribute("value") ?? "");
         Assert.Equal("petr@torravio.test", cut.Find("#ax-email").GetAttribute("value"));
     }
@@ -112,7 +111,7 @@ public class TorravioLoginTests : BunitContext
     {
         var cut = RenderLogin();
         cut.Find("form").KeyDown(new KeyboardEventArgs { Key = " ", CtrlKey = true, ShiftKey = true });
-        cut.Find("#ax-admin-email").Input("admin@torravio.test");
+        cut.WaitForElement("#ax-admin-email").Input("admin@torravio.test");
         SignIn(cut, "jana@torravio.test", "Admin-123");
 
         cut.WaitForAssertion(() => Assert.Single(_loggedIn));
@@ -124,7 +123,7 @@ public class TorravioLoginTests : BunitContext
     {
         var cut = RenderLogin();
         cut.Find("form").KeyDown(new KeyboardEventArgs { Key = " ", CtrlKey = true, ShiftKey = true });
-        cut.Find("#ax-admin-email").Input("jana@torravio.test");
+        cut.WaitForElement("#ax-admin-email").Input("jana@torravio.test");
         SignIn(cut, "petr@torravio.test", "Jana-123");
         WaitIdle(cut, ".ax-login-error");
         Assert.Equal("Účet nemá přístup správce.", cut.Find(".ax-login-error").TextContent);

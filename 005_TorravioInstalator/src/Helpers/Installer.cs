@@ -66,7 +66,7 @@ namespace Torravio.Instalator.Helpers
         public static string CurrentDirectory => Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
         public static string TempDirectory => Path.GetTempPath();
 
-        public static async Task<ActualVersionInfoDto> GetVersionInfoAsync(string database, string login, string password, bool isTest)
+        public static async Task<ActualVersionInfoDto> GetVersionInfoAsync(string database, string login, string password, bool isTest = false)
         {
             database = WebUtility.UrlEncode(database);
             login = WebUtility.UrlEncode(login);

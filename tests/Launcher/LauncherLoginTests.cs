@@ -1,0 +1,87 @@
+using Bunit;
+using Torravio.Instalator.Components;
+using Xunit;
+
+namespace Torravio.Tests.Launcher;
+
+public class LauncherLoginTests : LauncherTestContext
+{
+    [Fact]
+    public void TorravioAuthSignInInstallsTheBuildAndStartsItWithTheToken()
+    {
+        SaveProfiles(Profile("firma", "jana@torravio.test"));
+        var cut = Start();
+
+        SignIn(cut, "Jana-123");
+
+        var report = ErpReport(cut);
+        Assert.Contains("TORRAVIO_DATABASE=firma", report);
+        Assert.Matches("TORRAVIO_TOKEN=[0-9A-F]{48}", report);
+        cut.WaitForAssertion(() => Assert.True(Host.Closed));
+        Assert.Equal("2.1.0.0", Saved().Users[0].Version);
+    }
+
+    [Fact]
+    public void AuthLegacySignInStartsTheBuildWithTheCredentials()
+    {
+        SaveProfiles(Profile("stary", "karel"));
+        var cut = Start();
+
+        SignIn(cut, "spatne");
+        cut.WaitForAssertion(() => Assert.Equal("Neplatné přihlašovací jméno nebo heslo.", cut.Find(".lx-error").TextContent));
+        SignIn(cut, "Karel-123");
+
+        var report = ErpReport(cut);
+        Assert.Contains("TORRAVIO_LOGIN=karel", report);
+        Assert.Contains("TORRAVIO_PASSWORD=Karel-123", report);
+    }
+
+    [Fact]
+    public void LegacyApiSignInInstallsTheUserLibrary()
+    {
+        SaveProfiles(Profile("klasik", "eva", legacyApi: true));
+        var cut = Start();
+
+        SignIn(cut, "Eva-123");
+
+        Assert.Contains("TORRAVIO_LOGIN=eva", ErpReport(cut));
+        Assert.True(File.Exists(Path.Combine(Torravio.Instalator.Helpers.Installer.CurrentDirectory, "2.1.0.0", "Klasik.dll")));
+    }
+
+    [Fact]
+    public void AdminAccessWithMfaSignsInTheLegacyUser()
+    {
+        SaveProfiles(Profile("stary", "karel"));
+        var cut = Start();
+        cut.WaitForElement("#lx-password");
+
+        cut.InvokeAsync(() => cut.FindComponent<LoginPanel>().Instance.ToggleAdminAccessAsync());
+        Type(cut, "#lx-admin-login", "spravce@torravio.test");
+        SignIn(cut, "Spravce-123");
+        Type(cut, "#lx-mfa-code", "654321");
+        cut.Find("form.lx-form").Submit();
+
+        var report = ErpReport(cut);
+        Assert.Contains("TORRAVIO_PASSWORD=Karel-123", report);
+        Assert.Null(Saved().Users[0].ProtectedPassword);
+    }
+
+    [Fact]
+    public void SavedPasswordIsProtectedAndClearedWhenSavingIsTurnedOff()
+    {
+        SaveProfiles(Profile("stary", "karel"));
+        var cut = Start();
+        cut.WaitForElement(".lx-check input").Change(true);
+        SignIn(cut, "Karel-123");
+        ErpReport(cut);
+
+        var stored = Saved().Users[0].ProtectedPassword;
+        Assert.False(string.IsNullOrEmpty(stored));
+        Assert.DoesNotContain("Karel-123", File.ReadAllText(Torravio.Instalator.Helpers.Properties.FilePath));
+        Assert.Equal("Karel-123", Store.GetPassword(Store.Current.Users[0]));
+
+        cut.InvokeAsync(() => cut.FindComponent<LauncherShell>().Render());
+        cut.WaitForElement(".lx-check input").Change(false);
+        cut.WaitForAssertion(() => Assert.Null(Saved().Users[0].ProtectedPassword));
+    }
+}
