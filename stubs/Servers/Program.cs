@@ -22,6 +22,7 @@ namespace Torravio.Stubs.Servers
             AuthService.Map(app, dataDir);
             LauncherRoutes.Map(app, dataDir);
             UpdateService.Map(app, dataDir);
+            InventoryService.Map(app, dataDir);
             return app;
         }
     }

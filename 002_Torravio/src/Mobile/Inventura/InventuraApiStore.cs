@@ -30,8 +30,10 @@ namespace Torravio.Mobile.Inventura
 
         public InventuraApiStore()
         {
-            Client.BaseAddress = new Uri("https://inventory-api.example");
-            Client2.BaseAddress = new Uri("https://inventory-api.example");
+            // The server is a device setting, like the user and the stock-taking below.
+            var server = Preferences.Get("server", "https://inventory-api.example");
+            Client.BaseAddress = new Uri(server);
+            Client2.BaseAddress = new Uri(server);
             Client2.Timeout = new TimeSpan(0, 0, 2);
         }
 
@@ -280,7 +282,7 @@ namespace Torravio.Mobile.Inventura
         /// <summary>
         /// Získá dané RadekInventury a RadekInventuryUzivatele podle vyhledání - nejdříve v katalogu inventuru, případně načte z API
         /// </summary>
-        internal async Task<(RadekInventury radek, RadekInventuryUzivatele radkove)> Vyhledej(vyhledanyProdukt v, InventuraApiStore api)
+        internal async Task<(RadekInventury radek, RadekInventuryUzivatele radek2)> Vyhledej(vyhledanyProdukt v, InventuraApiStore api)
         {
             // Indexes are built on first search; lines added later in this method do not enter
             // them, so the next search for the same product creates another line.
