@@ -32,5 +32,5 @@ public static class Ui
 
     /// <summary>The views below an element, depth first.</summary>
     public static IEnumerable<Element> Descendants(Element element) =>
-        ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
+        Torravio.Stubs.Forms.FormsPlatform.Descendants(element);
 }

@@ -9,14 +9,17 @@ namespace Torravio.Tests;
 /// <summary>The stand-in servers of stubs/Servers, started once for the whole test run on a free port.</summary>
 public static class StubServer
 {
-    private static readonly Lazy<string> Started = new(() =>
+    private static readonly Lazy<string[]> Started = new(() =>
     {
-        var app = StubServers.Create(["--urls", "http://127.0.0.1:0"]);
+        var app = StubServers.Create(["--urls", "http://127.0.0.1:0;https://127.0.0.1:0"]);
         app.StartAsync().GetAwaiter().GetResult();
-        return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/";
+        return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.ToArray();
     });
 
-    public static string Url => Started.Value;
+    public static string Url => Started.Value.First(a => a.StartsWith("http:")) + "/";
+
+    /// <summary>The https address (the product feed's), whose certificate the run trusts through SSL_CERT_DIR.</summary>
+    public static string HttpsUrl => Started.Value.First(a => a.StartsWith("https:")) + "/";
 
     /// <summary>The first requests wait for the server's start and JIT: give renders more than bUnit's one second.</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]

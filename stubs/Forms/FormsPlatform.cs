@@ -48,6 +48,9 @@ public static class FormsPlatform
     public static void Show(Application app)
     {
         Init();
+        // A shell's renderer creates the page of its current content.
+        if (app.MainPage is Shell shell)
+            ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
         Enable(app.MainPage);
         // Pages pushed later get their renderer as they are added.
         app.DescendantAdded += (_, e) => { if (e.Element is Page page) Enable(page); };
@@ -108,6 +111,10 @@ public static class FormsPlatform
         }
     }
 
+    /// <summary>The elements below an element, depth first.</summary>
+    public static IEnumerable<Element> Descendants(Element element) =>
+        ((IElementController)element).LogicalChildren.SelectMany(child => Enumerable.Prepend(Descendants(child), child));
+
     /// <summary>The visible text of a page, one line per text-bearing view, as a user would read it.</summary>
     public static string Describe(Page page)
     {
@@ -150,6 +157,19 @@ public static class FormsPlatform
         protected override void DisableTimer() => _timer?.Dispose();
     }
 
+    /// <summary>The app's private storage (image cache), in a folder of the temp directory.</summary>
+    private sealed class AppStorage : IIsolatedStorageFile
+    {
+        private static readonly string Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "torravio-forms-storage")).FullName;
+        private static string Full(string path) => Path.Combine(Root, path);
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult<DateTimeOffset>(File.GetLastWriteTimeUtc(Full(path)));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(File.Open(Full(path), mode, access));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
+    }
+
     /// <summary>There is no UI thread here: work asked for the main thread runs at once.</summary>
     private sealed class PlatformServices : IPlatformServices
     {
@@ -174,7 +194,7 @@ public static class FormsPlatform
 
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new(new Size(0, 0));
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("No isolated storage on this host.");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new AppStorage();
         public void OpenUriAction(Uri uri) => Output.WriteLine($"[open] {uri}");
         public void QuitApplication() => Output.WriteLine("[quit]");
 

@@ -86,6 +86,7 @@ namespace Torravio.Mobile.Demo.Views
 
         private void Filter_Clicked(object sender, EventArgs e)
         {
+            _viewModel.OnFilterSelected();
         }
         private void Cart_Clicked(object sender, EventArgs e)
         {
