@@ -1,5 +1,7 @@
 using Android.Media;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torravio.Mobile.Inventura.Droid.BeepingService))]
+
 namespace Torravio.Mobile.Inventura.Droid
 {
     public class BeepingService : IBeeping

@@ -5,6 +5,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using SearchView = Android.Widget.SearchView;
 
+[assembly: ExportRenderer(typeof(Torravio.Mobile.Inventura.CustomSearchBar), typeof(Torravio.Mobile.Inventura.Droid.CustomSearchBarRenderer))]
+
 namespace Torravio.Mobile.Inventura.Droid
 {
     /// <summary>

@@ -2,6 +2,8 @@ using Android.Content;
 using Android.Views;
 using Android.Views.InputMethods;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torravio.Mobile.Inventura.Droid.KeyboardService))]
+
 namespace Torravio.Mobile.Inventura.Droid
 {
     public class KeyboardService : IKeyboard
