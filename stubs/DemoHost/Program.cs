@@ -7,12 +7,7 @@ using Torravio.Stubs.DemoHost;
 using Torravio.Stubs.Forms;
 
 var app = DemoDevice.Start(args, Console.Out);
-var shown = "";
-using var printer = new Timer(_ =>
-{
-    var text = FormsPlatform.Describe(FormsPlatform.ShownPage(app));
-    if (text != shown) Console.WriteLine(shown = text);
-}, null, 0, 300);
+using var printer = FormsPlatform.PrintShownPage(app);
 
 while (Console.ReadLine() is { } line)
     if (!string.IsNullOrWhiteSpace(line))
@@ -27,9 +22,7 @@ namespace Torravio.Stubs.DemoHost
         {
             FormsPlatform.Output = output;
             FormsPlatform.Init();
-            foreach (var arg in args)
-                if (arg.Split('=', 2) is [var key, var value])
-                    Xamarin.Essentials.Preferences.Set(key, value);
+            FormsPlatform.SaveSettings(args);
 
             var app = new App();
             FormsPlatform.Show(app);

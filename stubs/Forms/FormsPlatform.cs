@@ -92,6 +92,25 @@ public static class FormsPlatform
             Enable(child);
     }
 
+    /// <summary>Prints the shown page's text each time it changes, as a user would see the screen change.</summary>
+    public static Timer PrintShownPage(Application app)
+    {
+        var shown = "";
+        return new Timer(_ =>
+        {
+            var text = Describe(ShownPage(app));
+            if (text != shown) Output.WriteLine(shown = text);
+        }, null, 0, 300);
+    }
+
+    /// <summary>Stores key=value host arguments in Preferences, as the settings saved on the device.</summary>
+    public static void SaveSettings(IEnumerable<string> args)
+    {
+        foreach (var arg in args)
+            if (arg.Split('=', 2) is [var key, var value])
+                Xamarin.Essentials.Preferences.Set(key, value);
+    }
+
     /// <summary>The page on top: the current page of navigation and shell, a modal page above them.</summary>
     public static Page ShownPage(Application app)
     {

@@ -8,12 +8,7 @@ using Torravio.Stubs.InventuraHost;
 using Xamarin.Forms;
 
 var devices = InventuraDevice.Start(args, Console.Out);
-var shown = "";
-using var printer = new Timer(_ =>
-{
-    var text = FormsPlatform.Describe(FormsPlatform.ShownPage(devices.App));
-    if (text != shown) Console.WriteLine(shown = text);
-}, null, 0, 300);
+using var printer = FormsPlatform.PrintShownPage(devices.App);
 
 while (Console.ReadLine() is { } line)
     if (!string.IsNullOrWhiteSpace(line))
@@ -28,9 +23,7 @@ namespace Torravio.Stubs.InventuraHost
         {
             FormsPlatform.Output = output;
             FormsPlatform.Init();
-            foreach (var arg in args)
-                if (arg.Split('=', 2) is [var key, var value])
-                    Xamarin.Essentials.Preferences.Set(key, value);
+            FormsPlatform.SaveSettings(args);
 
             var scanner = new StandInScanner();
             var beeper = new PrintedBeeper(output);
