@@ -3,6 +3,8 @@ using Torravio.Auth.Components;
 using Torravio.Auth.Example;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves the library's _content/ files from the build output in every environment, not only Development.
+builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddTorravioAuthComponents(o => o.BaseUrl = builder.Configuration["AuthUrl"] ?? "http://127.0.0.1:5080");
 
