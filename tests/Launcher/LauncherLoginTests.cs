@@ -1,6 +1,8 @@
 using Bunit;
 using Torravio.Instalator.Components;
+using Torravio.Instalator.Helpers;
 using Xunit;
+using static Torravio.Tests.Ui;
 
 namespace Torravio.Tests.Launcher;
 
@@ -45,7 +47,7 @@ public class LauncherLoginTests : LauncherTestContext
         SignIn(cut, "Eva-123");
 
         Assert.Contains("TORRAVIO_LOGIN=eva", ErpReport(cut));
-        Assert.True(File.Exists(Path.Combine(Torravio.Instalator.Helpers.Installer.CurrentDirectory, "2.1.0.0", "Klasik.dll")));
+        Assert.True(File.Exists(Path.Combine(Installer.CurrentDirectory, "2.1.0.0", "Klasik.dll")));
     }
 
     [Fact]
@@ -83,5 +85,48 @@ public class LauncherLoginTests : LauncherTestContext
         cut.InvokeAsync(() => cut.FindComponent<LauncherShell>().Render());
         cut.WaitForElement(".lx-check input").Change(false);
         cut.WaitForAssertion(() => Assert.Null(Saved().Users[0].ProtectedPassword));
+    }
+
+    [Fact]
+    public void LocalBuildStartsWithoutInstallAndWithTheGrpcAddress()
+    {
+        var local = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Torravio.exe");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "builds", "2.1.0.0", "Torravio.exe"), local);
+        var profile = Profile("firma", "jana@torravio.test");
+        profile.LocalTorravioPath = local;
+        profile.GrpcLocalhostUrl = "http://127.0.0.1:50051";
+        SaveProfiles(profile);
+        var cut = Start();
+
+        SignIn(cut, "Jana-123");
+
+        var report = Path.Combine(Path.GetDirectoryName(local)!, "started.txt");
+        WaitUntil(() => File.Exists(report) && File.ReadAllText(report).Contains("TORRAVIO_GRPC_URL=http://127.0.0.1:50051"), "the local build's start");
+        Assert.False(Directory.Exists(Path.Combine(Installer.CurrentDirectory, "2.1.0.0")));
+    }
+
+    [Fact]
+    public void MissingLocalBuildEndsInAnError()
+    {
+        var profile = Profile("firma", "jana@torravio.test");
+        profile.LocalTorravioPath = "/nikde/Torravio.exe";
+        SaveProfiles(profile);
+        var cut = Start();
+
+        SignIn(cut, "Jana-123");
+
+        cut.WaitForAssertion(() => Assert.Equal("Lokální Torravio.exe nebyl nalezen: /nikde/Torravio.exe", cut.Find(".lx-error").TextContent));
+        Assert.False(Host.Closed);
+    }
+
+    [Fact]
+    public void DatabaseWithoutAKnownBuildEndsInDatabaseVersionMissing()
+    {
+        SaveProfiles(Profile("test", "petr@torravio.test"));
+        var cut = Start();
+
+        SignIn(cut, "Petr-123");
+
+        cut.WaitForAssertion(() => Assert.Equal("Pro databázi test není nastavena verze aplikace", cut.Find(".lx-error").TextContent));
     }
 }

@@ -33,7 +33,19 @@ public sealed class LauncherRunner
     {
         var auth = _authFactory.Get(profile.AuthUrl);
         await RunAsync(profile, database, new() { ["TORRAVIO_TOKEN"] = token },
-            async () => (await Installer.GetVersionInfoAsync(database)).Version,
+            async () =>
+            {
+                try
+                {
+                    return (await Installer.GetVersionInfoAsync(database)).Version;
+                }
+                catch (Exception ex)
+                {
+                    // The update service does not know the build: the last one installed for the database is used.
+                    Logger.LogException(ex);
+                    return null;
+                }
+            },
             (local, server, progress) => Installer.UpdateFilesFromAuthAsync(auth, database, token, local, server, progress),
             Installer.IsVersionInstalled);
         return true;
