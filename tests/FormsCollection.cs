@@ -9,12 +9,22 @@ public sealed class FormsCollection;
 
 public static class Ui
 {
-    /// <summary>Waits for the app's asynchronous work (its requests run on the thread pool here).</summary>
+    /// <summary>
+    /// Waits for the app's asynchronous work: without a UI thread its requests continue on the thread
+    /// pool, so the test looks until the views settle.
+    /// </summary>
     public static void WaitUntil(Func<bool> condition, string what)
     {
         for (var waited = 0; waited < 200; waited++)
         {
-            if (condition()) return;
+            try
+            {
+                if (condition()) return;
+            }
+            catch (InvalidOperationException)
+            {
+                // The app changed a view list while it was read: look again.
+            }
             Thread.Sleep(50);
         }
         Assert.Fail("Timed out waiting for " + what);

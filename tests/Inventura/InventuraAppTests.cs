@@ -35,7 +35,16 @@ public class InventuraAppTests
     private int[] VisibleProducts(DXCollectionView view) =>
         view.VisibleItems.Select(item => item is RadekInventury row ? row.ProduktOid : ((Torravio.Models.produktInventury)item).Oid).ToArray();
 
-    private void WaitLoaded() => WaitUntil(() => _page.Inventura != null && Rows.VisibleItems.Length > 0, "the count");
+    private void WaitLoaded() =>
+        WaitUntil(() => _page.Inventura != null && !_page.IsBusy && VisibleProducts(Rows).SequenceEqual(RowsToShow), "the count");
+
+    /// <summary>Does what saves a count and waits for its beep, which sounds once the app may save again.</summary>
+    private void Saving(Action action)
+    {
+        var beeps = _device.Beeper.Beeps.Count;
+        action();
+        WaitUntil(() => _device.Beeper.Beeps.Count > beeps, "the save's beep");
+    }
 
     private static double Saved(int produktOid, int krabiceOid) =>
         InventoryService.Data.UserLines.Where(l => l.InventuraOid == 149240 && l.UzivatelOid == 8 && l.ProduktOid == produktOid && l.KrabiceOid == krabiceOid)
@@ -59,7 +68,6 @@ public class InventuraAppTests
     {
         WaitLoaded();
 
-        Assert.Equal(RowsToShow, VisibleProducts(Rows));
         Assert.Contains(101, RowsToShow);
         Assert.DoesNotContain(104, RowsToShow);
         Assert.Equal(4, _page.Katalog.Count());
@@ -72,9 +80,9 @@ public class InventuraAppTests
         WaitLoaded();
         var before = Saved(101, 9012);
 
-        _device.Scanner.Scan("8590000090122");
+        Saving(() => _device.Scanner.Scan("8590000090122"));
 
-        WaitUntil(() => Saved(101, 9012) == before + 1, "the saved box");
+        Assert.Equal(before + 1, Saved(101, 9012));
         Assert.True(Popup.IsOpen);
         Assert.Same(Row(101), Rows.SelectedItem);
         Assert.Equal(9012, ((RadekInventuryUzivatele)_page.FindByName<DXCollectionView>("krabice").SelectedItem).KrabiceOid);
@@ -102,12 +110,12 @@ public class InventuraAppTests
         Descendants(Popup).OfType<NumericEdit>().Single().Value = 3;
         var before = Saved(101, 9011);
 
-        Click(BoxButton(9011, "+"));
-        WaitUntil(() => Saved(101, 9011) == before + 3, "+3 saved");
-        Click(BoxButton(9011, "-"));
-        WaitUntil(() => Saved(101, 9011) == before, "-3 saved");
-        Click(BoxButton(9011, "+"));
-        WaitUntil(() => Saved(101, 9011) == before + 3, "+3 saved again");
+        Saving(() => Click(BoxButton(9011, "+")));
+        Assert.Equal(before + 3, Saved(101, 9011));
+        Saving(() => Click(BoxButton(9011, "-")));
+        Assert.Equal(before, Saved(101, 9011));
+        Saving(() => Click(BoxButton(9011, "+")));
+        Assert.Equal(before + 3, Saved(101, 9011));
 
         var box = Row(101).Radky.Single(r => r.KrabiceOid == 9011);
         var counted = box.Mnozstvi;
@@ -141,9 +149,9 @@ public class InventuraAppTests
 
         Search(_page.FindByName<SearchBar>("searchkatalog"), "podložka");
         WaitUntil(() => VisibleProducts(catalogue).SequenceEqual([103]), "the catalogue match");
-        Tap(catalogue.Children.Single());
+        Saving(() => Tap(catalogue.Children.Single()));
 
-        WaitUntil(() => Saved(103, 0) == before + 1, "the product's count");
+        Assert.Equal(before + 1, Saved(103, 0));
         Assert.False(_page.FindByName<DXPopup>("hledani").IsOpen);
         Assert.Equal(103, _page.Radek.ProduktOid);
     }
