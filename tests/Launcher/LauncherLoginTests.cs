@@ -16,7 +16,7 @@ public class LauncherLoginTests : LauncherTestContext
 
         SignIn(cut, "Jana-123");
 
-        var report = ErpReport(cut);
+        var report = ErpReport();
         Assert.Contains("TORRAVIO_DATABASE=firma", report);
         Assert.Matches("TORRAVIO_TOKEN=[0-9A-F]{48}", report);
         cut.WaitForAssertion(() => Assert.True(Host.Closed));
@@ -33,7 +33,7 @@ public class LauncherLoginTests : LauncherTestContext
         cut.WaitForAssertion(() => Assert.Equal("Neplatné přihlašovací jméno nebo heslo.", cut.Find(".lx-error").TextContent));
         SignIn(cut, "Karel-123");
 
-        var report = ErpReport(cut);
+        var report = ErpReport();
         Assert.Contains("TORRAVIO_LOGIN=karel", report);
         Assert.Contains("TORRAVIO_PASSWORD=Karel-123", report);
     }
@@ -46,7 +46,7 @@ public class LauncherLoginTests : LauncherTestContext
 
         SignIn(cut, "Eva-123");
 
-        Assert.Contains("TORRAVIO_LOGIN=eva", ErpReport(cut));
+        Assert.Contains("TORRAVIO_LOGIN=eva", ErpReport());
         Assert.True(File.Exists(Path.Combine(Installer.CurrentDirectory, "2.1.0.0", "Klasik.dll")));
     }
 
@@ -63,7 +63,7 @@ public class LauncherLoginTests : LauncherTestContext
         Type(cut, "#lx-mfa-code", "654321");
         cut.Find("form.lx-form").Submit();
 
-        var report = ErpReport(cut);
+        var report = ErpReport();
         Assert.Contains("TORRAVIO_PASSWORD=Karel-123", report);
         Assert.Null(Saved().Users[0].ProtectedPassword);
     }
@@ -75,7 +75,7 @@ public class LauncherLoginTests : LauncherTestContext
         var cut = Start();
         cut.WaitForElement(".lx-check input").Change(true);
         SignIn(cut, "Karel-123");
-        ErpReport(cut);
+        ErpReport();
 
         var stored = Saved().Users[0].ProtectedPassword;
         Assert.False(string.IsNullOrEmpty(stored));

@@ -67,13 +67,12 @@ public abstract class LauncherTestContext : BunitContext
     }
 
     /// <summary>What the stand-in Torravio.exe of the installed build reports about its start.</summary>
-    protected static string ErpReport(IRenderedComponent<LauncherShell> cut)
+    protected static string ErpReport()
     {
         var report = Path.Combine(Installer.CurrentDirectory, "2.1.0.0", "started.txt");
         // The stand-in writes its report after the launcher's last render: poll the file.
-        for (var waited = 0; waited < 300 && !(File.Exists(report) && File.ReadAllText(report).Contains("TORRAVIO_DATABASE")); waited++)
-            Thread.Sleep(50);
-        return File.Exists(report) ? File.ReadAllText(report) : "";
+        Ui.WaitUntil(() => File.Exists(report) && File.ReadAllText(report).Contains("TORRAVIO_DATABASE"), "the ERP's report");
+        return File.ReadAllText(report);
     }
 
     /// <summary>
