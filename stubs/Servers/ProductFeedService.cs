@@ -18,12 +18,12 @@ public static class ProductFeedService
         var feed = JsonNode.Parse(File.ReadAllText(Path.Combine(dataDir, "productfeed.json")))!;
         var eshops = feed["eshops"]!.AsArray().Select(e => (string)e!).ToList();
 
-        // Every term of the filter (split on spaces and '&', escaped once more by the app) must match a word of the item.
+        // Every term of the filter (split on spaces and '&') must match a word of the item.
         app.MapGet("api/productfeed.json", (string? name, bool? pictures, string? subjekt, string? filter) =>
         {
             if (!eshops.Contains(name ?? ""))
                 return Results.NotFound();
-            var terms = Uri.UnescapeDataString(filter ?? "").Split([' ', '&'], StringSplitOptions.RemoveEmptyEntries);
+            var terms = (filter ?? "").Split([' ', '&'], StringSplitOptions.RemoveEmptyEntries);
             var items = feed["items"]!.AsArray()
                 .Where(item => terms.All(term => Words(item!).Any(word => word.Contains(term, StringComparison.CurrentCultureIgnoreCase))))
                 .Select(item =>

@@ -118,9 +118,14 @@ public class DemoAppTests
     }
 
     [Fact]
-    public void FilterPageChoicesComeBackAsFilter1()
+    public void FilterPageChoicesComeBackAsFilter1EvenAfterADetail()
     {
         StartWithFeed();
+        Tap(Items.FindByName<DXCollectionView>("ItemsListView").Children[0]);
+        WaitUntil(() => Shown is ItemDetailPage, "the detail");
+        _ = Shell.Current.Navigation.PopAsync();
+        WaitUntil(() => Shown is ItemsPage, "the list");
+
         Toolbar(Items, "Filter");
         var filter = Assert.IsType<FilterView>(Shown);
         filter.FindByName<Picker>("PickerZnacka").SelectedIndex = 1;
@@ -128,7 +133,7 @@ public class DemoAppTests
 
         Click(filter.FindByName<Button>("hledat"));
 
-        WaitUntil(() => Shown is ItemsPage && Items.Filter1 == Uri.EscapeDataString("Pirelli&205"), "filter1");
+        WaitUntil(() => Shown is ItemsPage && Items.Filter1 == "Pirelli&205", "filter1");
         WaitUntil(() => Listed.SequenceEqual([201]), "the filtered feed");
     }
 
@@ -152,9 +157,9 @@ public class DemoAppTests
         var detail = (ItemDetailPage)Shown;
         string[] Warehouses() => Descendants(detail).OfType<SkladovyZustatekView>()
             .Select(v => ((ZustatekFeeduProduktu)v.BindingContext).SkladNazev).ToArray();
-        Assert.Equal(["Praha", "Ostrava"], Warehouses());
+        Assert.Equal(["Praha", "Brno", "Ostrava"], Warehouses());
         ((ItemDetailViewModel)detail.BindingContext).JenSkladem = true;
-        Assert.Equal(["Praha"], Warehouses());
+        Assert.Equal(["Praha", "Brno"], Warehouses());
 
         Toolbar(detail, "Do košíku");
         WaitUntil(() => FormsPlatform.Alerts.Contains("Oznámení:: Přidáno do košíku."), "the cart alert");

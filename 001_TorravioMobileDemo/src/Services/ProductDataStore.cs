@@ -112,24 +112,22 @@ namespace Torravio.Mobile.Demo.Services
         {
             try
             {
+                // Same list instance on every call, cleared before the request so a failure
+                // leaves it empty.
+                items2.Clear();
                 string url_dotazu = $"api/productFeed/zustatky?oid={oid}&eshop={EshopName}";
 
                 var json = await Client.GetStringAsync(url_dotazu);
 
                 ZustatekFeeduProduktu[] zustatekFeeduProdukts = JsonConvert.DeserializeObject<ZustatekFeeduProduktu[]>(json);
-                // Same list instance on every call, cleared only after a successful download and
-                // parse.
-                items2.Clear();
                 if (zustatekFeeduProdukts != null)
                 {
                     foreach (var p in zustatekFeeduProdukts)
                     {
                         double kDispozici = p.KDispoziciMnozstvi;
-                        // Warehouses with a negative available quantity are left out of the list
-                        // entirely.
+                        // Warehouses with a negative available quantity are listed with 0.
                         if(kDispozici < 0)
                             kDispozici = 0;
-                        else
                         items2.Add(
                             new ZustatekFeeduProduktu
                             {
@@ -170,6 +168,8 @@ namespace Torravio.Mobile.Demo.Services
                     {
                         var paramsString = parts?.LastOrDefault()?.Split('?')?.LastOrDefault();
                         var paramsParts = paramsString?.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+                        EshopName = null;
+                        Subjekt = null;
                         foreach (var p in paramsParts ?? new string[0])
                         {
                             if (p.StartsWith("name="))

@@ -78,6 +78,7 @@ namespace Torravio.Mobile.Demo.Views
                 filter = Uri.EscapeDataString(filter);
             }
             SelZnacka = PickerZnacka.SelectedIndex;
+            ((ItemsViewModel)BindingContext).poprve = true;
             await Shell.Current.GoToAsync(
                 $"..?filter1={filter}"
                 , true);

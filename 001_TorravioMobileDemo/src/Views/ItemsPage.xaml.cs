@@ -27,9 +27,8 @@ namespace Torravio.Mobile.Demo.Views
             }
             set
             {
-                // Stores the query value percent-escaped, so what OnAppearing passes on is the
-                // escaped form, not the raw text.
-                filter1 = Uri.EscapeDataString(value);
+                // Shell has already decoded the query value; the data store escapes it for the feed.
+                filter1 = value;
             }
         }
 
