@@ -139,7 +139,7 @@ public class InventuraAppTests
     }
 
     [Fact]
-    public void CatalogueSearchAddsAProductThatTheCountLacks()
+    public void CatalogueSearchAddsAProductThatTheCountLacksAndItsCountIsReloaded()
     {
         WaitLoaded();
         var catalogue = _page.FindByName<DXCollectionView>("katalog");
@@ -154,6 +154,12 @@ public class InventuraAppTests
         Assert.Equal(before + 1, Saved(103, 0));
         Assert.False(_page.FindByName<DXPopup>("hledani").IsOpen);
         Assert.Equal(103, _page.Radek.ProduktOid);
+
+        var saved = _page.Radek.Radky.Single();
+        var reloaded = new InventuraAppTests();
+        reloaded.WaitLoaded();
+        var line = reloaded.Row(103).Radky.Single();
+        Assert.Equal((saved.Oid, Saved(103, 0)), (line.Oid, line.Mnozstvi));
     }
 
     [Fact]

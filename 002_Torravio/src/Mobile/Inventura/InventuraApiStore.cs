@@ -53,7 +53,7 @@ namespace Torravio.Mobile.Inventura
         {
             if (katalog != null)
             {
-                var url = $"api/katalog?oid={oid}&hlaska={hlaska}";
+                var url = $"api/katalog?oid={oid}&hlaska={Uri.EscapeDataString(hlaska)}";
                 await Client.PostAsync(url, null);
             }
         }
@@ -92,7 +92,7 @@ namespace Torravio.Mobile.Inventura
                 // timed-out search.
                 if (string.IsNullOrWhiteSpace(filter))
                     return null;
-                var url = $"api/katalog?oid={inventura}&filter={filter}";
+                var url = $"api/katalog?oid={inventura}&filter={Uri.EscapeDataString(filter)}";
                 var response = await Client2.GetStringAsync(url); //2-sekundový timeout
                 var oids = JsonConvert.DeserializeObject<int[]>(response);
 
@@ -205,7 +205,6 @@ namespace Torravio.Mobile.Inventura
                     r.Oid = radek.Oid;
                     r.MnozstviEvidencni = radek.MnozstviEvidencni;
                     r.MnozstviSkutecne = radek.MnozstviSkutecne;
-                    r.Radky = mobil.TryGetValue(radek.ProduktOid, out var x) ? x : new List<RadekInventuryUzivatele>();
                 }
             }
             var novadata = new Inventura()
@@ -217,10 +216,10 @@ namespace Torravio.Mobile.Inventura
             foreach (var radek in novadata.Radky)
             {
                 if (radek.Radky == null)
-                    radek.Radky = new List<RadekInventuryUzivatele>();
+                    radek.Radky = mobil.TryGetValue(radek.ProduktOid, out var x) ? x : new List<RadekInventuryUzivatele>();
                 // Fills the gaps when the user lines don't match the boxes: one line per missing
-                // box, or one line without a box when the product has none.
-                if (radek.Radky.Count != (radek.produkt?.Krabice?.Count() ?? 1))
+                // box, or one line without a box when the product has none (null or empty Krabice).
+                if (radek.Radky.Count != Math.Max(radek.produkt?.Krabice?.Count() ?? 1, 1))
                     if (radek.produkt?.Krabice?.Any() == true)
                     {
                         foreach (var k in radek.produkt.Krabice)
