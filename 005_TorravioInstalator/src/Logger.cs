@@ -18,7 +18,7 @@ public static class Logger
             string addition = DateTime.Today.ToString("yyyy-MM-dd");
             string logFileExtension = ".txt";
 
-            string segment = $"[{DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fff")}] {message}\n";
+            string segment = $"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")}] {message}\n";
 
             Console.WriteLine(segment);
 

@@ -69,7 +69,7 @@ public class LauncherLoginTests : LauncherTestContext
     }
 
     [Fact]
-    public void SavedPasswordIsProtectedAndClearedWhenSavingIsTurnedOff()
+    public void SavedPasswordIsProtectedSignsInAtTheNextStartAndIsClearedWhenSavingIsTurnedOff()
     {
         SaveProfiles(Profile("stary", "karel"));
         var cut = Start();
@@ -81,6 +81,10 @@ public class LauncherLoginTests : LauncherTestContext
         Assert.False(string.IsNullOrEmpty(stored));
         Assert.DoesNotContain("Karel-123", File.ReadAllText(Torravio.Instalator.Helpers.Properties.FilePath));
         Assert.Equal("Karel-123", Store.GetPassword(Store.Current.Users[0]));
+
+        File.Delete(Path.Combine(Installer.CurrentDirectory, "2.1.0.0", "started.txt"));
+        cut = Start();
+        Assert.Contains("TORRAVIO_PASSWORD=Karel-123", ErpReport());
 
         cut.InvokeAsync(() => cut.FindComponent<LauncherShell>().Render());
         cut.WaitForElement(".lx-check input").Change(false);

@@ -408,6 +408,9 @@ public class LoginPanel : ComponentBase, IAsyncDisposable
         _password = Store.GetPassword(Profile) ?? string.Empty;
         _savePassword = Store.Current.SavePassword;
         await DetectAsync();
+        // With a saved password the form submits itself once the route is known, as the
+        // Přihlásit button does; SubmitAsync refuses an empty password.
+        if (AutoLogin && _stage == Stage.Credentials) await SubmitAsync();
     }
 
     private async Task DetectAsync()
