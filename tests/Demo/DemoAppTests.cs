@@ -87,6 +87,14 @@ public class DemoAppTests
     }
 
     [Fact]
+    public void SavedAddressWithAnUpperCaseSchemeLoadsTheFeed()
+    {
+        Start("url=" + FeedUrl.Replace("https://", "HTTPS://"));
+
+        WaitUntil(() => Listed.Length == 3, "the feed");
+    }
+
+    [Fact]
     public void QrScanSetsTheAddress()
     {
         Start();

@@ -99,9 +99,9 @@ namespace Torravio.Mobile.Demo.Services
                 }
                 return items;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                await DisplayAlert("Upozornění", e.Message, "Cancel");
             }
 
             return await Task.FromResult(items);
@@ -161,7 +161,7 @@ namespace Torravio.Mobile.Demo.Services
                 // Any address not starting with https leaves the store with no client.
                 if (url?.ToLower().StartsWith("https://")??false)
                 {
-                    url = url.Replace("https://", "");
+                    url = url.Substring("https://".Length);
                     var parts = url.Split('/');
                     // A host of one character or less creates no client.
                     if ((parts?.FirstOrDefault()?.Length ?? 0) > 1)

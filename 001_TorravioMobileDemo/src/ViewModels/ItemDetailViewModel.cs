@@ -103,7 +103,7 @@ namespace Torravio.Mobile.Demo.ViewModels
         public int PocetKusuVKosiku
         {
             get => pocetkusuvkosiku;
-            set => pocetkusuvkosiku = 0;
+            set => SetProperty(ref pocetkusuvkosiku, value);
         }
         public bool ViewPictures
         {
