@@ -90,6 +90,17 @@ public class InventuraAppTests
     }
 
     [Fact]
+    public void ScannedCodeWithAPlusFindsItsProduct()
+    {
+        WaitLoaded();
+
+        Saving(() => _device.Scanner.Scan("POD+6"));
+
+        Assert.Equal(103, _page.Radek?.ProduktOid);
+        Assert.Equal((1, false), _device.Beeper.Beeps.Last());
+    }
+
+    [Fact]
     public void UnknownCodeGivesTheWarningBeep()
     {
         WaitLoaded();
@@ -190,13 +201,30 @@ public class InventuraAppTests
         navigation.PopAsync().Wait();
 
         WaitUntil(() => _page.Inventura?.Hlavicka.Oid == 149300 && VisibleProducts(Rows).SequenceEqual([104]), "the other count");
+        Assert.Equal(DependencyService.Get<InventuraApiStore>().katalog.Values, _page.Katalog);
+    }
+
+    [Fact]
+    public void LineOfABoxTheProductNoLongerHasStillOpens()
+    {
+        var other = new InventuraAppTests("inventuraOid=149300");
+        WaitUntil(() => other._page.Inventura != null && !other._page.IsBusy && other.Rows.Children.Count == 1, "the count");
+
+        Tap(other.Rows.Children.Single());
+
+        Assert.True(other.Popup.IsOpen);
+        Assert.Equal("/1", other.Row(104).Radky.Single().Poradi);
     }
 
     [Fact]
     public void ServerErrorIsShownAsChyba()
     {
-        new InventuraAppTests("inventuraOid=999");
+        var failed = new InventuraAppTests("inventuraOid=999");
 
         WaitUntil(() => FormsPlatform.Alerts.Any(a => a.StartsWith("Chyba: ")), "the error alert");
+
+        Search(failed._page.FindByName<SearchBar>("searchbar"), "matice");
+        Search(failed._page.FindByName<SearchBar>("searchkatalog"), "matice");
+        WaitUntil(() => failed.Rows.VisibleItems.Length == 0, "no rows");
     }
 }

@@ -161,7 +161,7 @@ namespace Torravio.Mobile.Inventura
 
         public async Task<vyhledanyProdukt> ScannerAsync(string barcode)
         {
-            var url = $"api/scanner?oid={inventuraOid}&barcode={barcode}";
+            var url = $"api/scanner?oid={inventuraOid}&barcode={Uri.EscapeDataString(barcode)}";
             var response = await Client.GetStringAsync(url);
             var pr = JsonConvert.DeserializeObject<vyhledanyProdukt>(response);
             return pr;

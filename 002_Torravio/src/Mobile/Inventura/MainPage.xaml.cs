@@ -280,8 +280,8 @@ namespace Torravio.Mobile.Inventura
                 else
                 {
                     // Filter returns the product oids that match the text within this inventory's
-                    // header.
-                    var oids = await api?.Filter(this.Inventura.Hlavicka.Oid, s.Text);
+                    // header; with no inventory loaded nothing matches.
+                    var oids = this.Inventura == null ? null : await api?.Filter(this.Inventura.Hlavicka.Oid, s.Text);
 
                     if (oids != null && oids.Any())
                     {
@@ -303,7 +303,7 @@ namespace Torravio.Mobile.Inventura
 
         void SimpleButton_Clicked_3(System.Object sender, System.EventArgs e)
         {
-            radky.FilterString = null;
+            radky.FilterExpression = new BinaryOperator("Ukazovat", true);
             searchbar.Text = null;
             searchbar.Unfocus();
         }
@@ -368,8 +368,8 @@ namespace Torravio.Mobile.Inventura
                 else
                 {
                     // Catalogue rows are filtered by Oid; the counted rows are filtered by
-                    // ProduktOid.
-                    var oids = await api?.Filter(this.Inventura.Hlavicka.Oid, s.Text);
+                    // ProduktOid. With no inventory loaded nothing matches.
+                    var oids = this.Inventura == null ? null : await api?.Filter(this.Inventura.Hlavicka.Oid, s.Text);
 
                     if (oids != null && oids.Any())
                     {
@@ -412,8 +412,9 @@ namespace Torravio.Mobile.Inventura
 
         void ToolbarItem_Clicked(System.Object sender, System.EventArgs e)
         {
-            // Clearing both makes the next OnAppearing load the catalogue and inventory again.
+            // Clearing these makes the next OnAppearing load the catalogue and inventory again.
             api.katalog = null;
+            _Katalog = null;
             this.Inventura = null;
             Navigation.PushAsync(new SettingsPage());
 

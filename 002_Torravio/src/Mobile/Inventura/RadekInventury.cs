@@ -52,10 +52,10 @@ namespace Torravio.Mobile.Inventura
         public string KlicovaSlova => string.Join(" ", produkt.Nazev, produkt.Text1, produkt.Text2, produkt.KodDodavatele, produkt.Kod);
 
         /// <summary>
-        /// Green once any user line has a positive Mnozstvi or Mnozstvi2. Zero or negative counts
-        /// leave it red. User lines raise "Color" here when they change.
+        /// Green once any user line has a positive Mnozstvi or Mnozstvi2. Zero or negative counts,
+        /// or a null Radky, leave it red. User lines raise "Color" here when they change.
         /// </summary>
-        public Color Color => Radky.Any(x => x.Mnozstvi > 0 || x.Mnozstvi2 > 0) ? Color.Green : Color.Red;
+        public Color Color => Radky?.Any(x => x.Mnozstvi > 0 || x.Mnozstvi2 > 0) == true ? Color.Green : Color.Red;
 
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -62,7 +62,8 @@ namespace Torravio.Mobile.Inventura
 
         /// <summary>
         /// "1/1" when there is no box. Otherwise the box order over the product's box count, e.g.
-        /// box 2 of 3 gives "2/3". A missing box list counts as 1.
+        /// box 2 of 3 gives "2/3". A missing box list counts as 1, and a box that is not found
+        /// leaves its order empty.
         /// </summary>
         public string Poradi
         {
@@ -71,7 +72,7 @@ namespace Torravio.Mobile.Inventura
                 if (KrabiceOid == 0)
                     return "1/1";
                 else
-                    return $"{krabice.Poradi}/{produkt.Krabice?.Count() ?? 1}";
+                    return $"{krabice?.Poradi}/{produkt?.Krabice?.Count() ?? 1}";
             }
         }
 

@@ -43,9 +43,8 @@ namespace Torravio.Mobile.Inventura
         public SettingsPage()
         {
             InitializeComponent();
-            // Not awaited: the page appears at once, and a failure in loading is never observed
-            // here.
-            LoadAsync();
+            // Not awaited: the page appears at once, and a failure in loading is shown as an alert.
+            LoadAsync().ContinueWith(t => Device.BeginInvokeOnMainThread(() => DisplayAlert("Chyba", t.Exception.InnerException.Message, "OK")), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public async Task LoadAsync()
