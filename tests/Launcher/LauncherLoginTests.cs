@@ -50,6 +50,22 @@ public class LauncherLoginTests : LauncherTestContext
         Assert.True(File.Exists(Path.Combine(Installer.CurrentDirectory, "2.1.0.0", "Klasik.dll")));
     }
 
+    private sealed class ServerError : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError) { Content = new StringContent("Chyba serveru") });
+    }
+
+    [Fact]
+    public async Task ServerErrorOnAFileDownloadWritesNoFile()
+    {
+        Installer.Client = new HttpClient(new ServerError()) { BaseAddress = new Uri(StubServer.Url) };
+        var path = Path.Combine(Installer.CurrentDirectory, "2.1.0.0", "Torravio.exe");
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => Installer.DownloadFileAsync("Torravio_2_1_0_0/Torravio.exe", path));
+        Assert.False(File.Exists(path));
+    }
+
     [Fact]
     public void AdminAccessWithMfaSignsInTheLegacyUser()
     {

@@ -95,7 +95,7 @@ namespace Torravio.Instalator.Helpers
 
         public static async Task<ActualVersionInfoDto> GetVersionInfoAsync(string database)
         {
-            var response = await Client.GetAsync("api/Installer/GetActualVersionWithoutCredentials?database=" + database);
+            var response = await Client.GetAsync("api/Installer/GetActualVersionWithoutCredentials?database=" + WebUtility.UrlEncode(database));
 
             if (response.IsSuccessStatusCode)
             {
@@ -183,7 +183,7 @@ namespace Torravio.Instalator.Helpers
 
         public static async Task DownloadFileAsync(string url, string path)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "api/Installer/DownloadFile?file=" + url);
+            var request = new HttpRequestMessage(HttpMethod.Get, "api/Installer/DownloadFile?file=" + WebUtility.UrlEncode(url));
 
             request.Content = new ByteArrayContent(Array.Empty<byte>());
             request.Headers.AcceptEncoding.ParseAdd("gzip");
@@ -193,6 +193,7 @@ namespace Torravio.Instalator.Helpers
             {
                 throw new Exception("Požadovaná verze nebyla nalezena");
             }
+            response.EnsureSuccessStatusCode();
 
             var data = await response.Content.ReadAsByteArrayAsync();
 
@@ -367,7 +368,7 @@ namespace Torravio.Instalator.Helpers
                     totalBytes += fileInfo.FileSize;
                 }
 
-                long byteCounter = 1;
+                long byteCounter = 0;
                 var parallelOptions = new ParallelOptions
                 {
                     MaxDegreeOfParallelism = 10
