@@ -226,6 +226,7 @@ public partial class TorravioLogin : ComponentBase, IAsyncDisposable
     private async Task LoginAsync()
     {
         if (_busy || !CanSubmit) return;
+        _busy = true;
 
         // Zda heslo doplnil prohlížeč, si pamatuje JS modul; zjistí se ještě před odesláním.
         var passwordWasAutofilled = false;
@@ -245,7 +246,6 @@ public partial class TorravioLogin : ComponentBase, IAsyncDisposable
             }
         }
 
-        _busy = true;
         _error = null;
         try
         {

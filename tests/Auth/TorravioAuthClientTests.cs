@@ -34,6 +34,20 @@ public class TorravioAuthClientTests
     }
 
     [Fact]
+    public async Task ServerThatDoesNotAnswerInTimeIsUnreachable()
+    {
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var address = $"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}/";
+        var client = new TorravioAuthClient(new HttpClient { BaseAddress = new Uri(address), Timeout = TimeSpan.FromMilliseconds(300) });
+
+        var result = await client.AuthenticateAsync("jana@torravio.test", "Jana-123");
+
+        Assert.StartsWith($"Server {address} není dostupný", result.Error);
+        silent.Stop();
+    }
+
+    [Fact]
     public async Task AttendanceKioskNeedsADatabaseToken()
     {
         var token = await DatabaseTokenAsync("jana@torravio.test", "Jana-123");

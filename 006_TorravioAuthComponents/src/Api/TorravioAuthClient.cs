@@ -155,8 +155,8 @@ public sealed class TorravioAuthClient
         string? bearerToken,
         CancellationToken ct)
     {
-        // A failed result still carries the message for the user; only cancellation escapes this
-        // method as an exception.
+        // A failed result still carries the message for the user; only the caller's cancellation
+        // escapes this method as an exception.
         try
         {
             using var request = new HttpRequestMessage(method, url);
@@ -204,10 +204,10 @@ public sealed class TorravioAuthClient
 
             return TorravioAuthResult<T>.Fail(await ReadErrorAsync(response, ct));
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown before the general catch below can turn it into an
-            // "unreachable server" message.
+            // The caller's cancellation is rethrown before the general catch below can turn it
+            // into an "unreachable server" message; the client's timeout is such a message.
             throw;
         }
         catch (Exception ex)
