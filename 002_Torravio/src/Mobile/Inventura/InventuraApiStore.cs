@@ -142,11 +142,12 @@ namespace Torravio.Mobile.Inventura
                 issaving = false;
                 return false;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                // The flag is cleared before rethrowing, or every later save would return false.
+                // A request that fails or times out is a failed save. The flag is cleared, or
+                // every later save would return false.
                 issaving = false;
-                throw e;
+                return false;
             }
         }
 
