@@ -208,7 +208,7 @@ public class InventuraAppTests
     public void LineOfABoxTheProductNoLongerHasStillOpens()
     {
         var other = new InventuraAppTests("inventuraOid=149300");
-        WaitUntil(() => other._page.Inventura != null && !other._page.IsBusy && other.Rows.Children.Count == 1, "the count");
+        other.WaitLoaded();
 
         Tap(other.Rows.Children.Single());
 
