@@ -20,13 +20,13 @@ namespace Torravio.Mobile.Demo.Services
         /// the next call will empty.
         /// </summary>
         readonly List<Item> items;
-        readonly List<ZustatekFeeduProduktu> items2;
+        readonly List<ZustatekFeeduProduktu> zustatky;
 
         public HttpClient Client;
         public ProductDataStore()
         {
             items = new List<Item>();
-            items2 = new List<ZustatekFeeduProduktu>();
+            zustatky = new List<ZustatekFeeduProduktu>();
         }
 
         public async Task<bool> AddItemAsync(Item item)
@@ -104,7 +104,7 @@ namespace Torravio.Mobile.Demo.Services
                 await DisplayAlert("Upozornění", e.Message, "Cancel");
             }
 
-            return await Task.FromResult(items);
+            return items;
         }
 
 
@@ -114,7 +114,7 @@ namespace Torravio.Mobile.Demo.Services
             {
                 // Same list instance on every call, cleared before the request so a failure
                 // leaves it empty.
-                items2.Clear();
+                zustatky.Clear();
                 string url_dotazu = $"api/productFeed/zustatky?oid={oid}&eshop={EshopName}";
 
                 var json = await Client.GetStringAsync(url_dotazu);
@@ -128,7 +128,7 @@ namespace Torravio.Mobile.Demo.Services
                         // Warehouses with a negative available quantity are listed with 0.
                         if(kDispozici < 0)
                             kDispozici = 0;
-                        items2.Add(
+                        zustatky.Add(
                             new ZustatekFeeduProduktu
                             {
                                 ProduktOid = p.ProduktOid,
@@ -136,17 +136,17 @@ namespace Torravio.Mobile.Demo.Services
                                 SkladNazev = p.SkladNazev,
                                 ZustatekMnozstvi = p.ZustatekMnozstvi,
                                 KDispoziciMnozstvi = kDispozici
-                            }); ;
+                            });
                     }
                 }
-                return items2;
+                return zustatky;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e);
             }
 
-            return await Task.FromResult(items2);
+            return zustatky;
         }
 
         public async Task pouzit(string url)

@@ -24,7 +24,7 @@ namespace Torravio.Mobile.Demo.ViewModels
         public ObservableCollection<Item> rawItems { get; }
 
         public List<string> znacka = new List<string>();
-        public List<string> katergorie = new List<string>();
+        public List<string> kategorie = new List<string>();
         public List<string> velikost = new List<string>();
         public List<string> sirka = new List<string>();
         public bool poprve = true;
@@ -102,16 +102,16 @@ namespace Torravio.Mobile.Demo.ViewModels
         public void SplitText(string text)
         {
             string[] words = text.Split(' ');
-            bool hh = false;
+            bool nalezeno = false;
             foreach (var item in znacka)
             {
                 if (words[2] == item)
                 {
-                    hh = true;
+                    nalezeno = true;
                     break;
                 }
             }
-            if (hh == false)
+            if (!nalezeno)
                 znacka.Add(words[2]);
         }
 

@@ -23,7 +23,7 @@ namespace Torravio.Mobile.Demo.Views
         /// </summary>
         public void ClearChildren(bool JenSkladem)
         {
-            List<int> indexs = new List<int>();
+            List<int> indexes = new List<int>();
 
             // Indexes are collected first because removing children while walking forward would
             // shift the later positions and skip entries.
@@ -31,15 +31,15 @@ namespace Torravio.Mobile.Demo.Views
             {
                 if(stack.Children[i] is SkladovyZustatekView)
                 {
-                    indexs.Add(i);
+                    indexes.Add(i);
                 }
             }
 
             // Removal runs from the highest index down so each stored index still points at the
             // same child when it is removed.
-            for (int i = indexs.Count - 1; i >= 0; i--)
+            for (int i = indexes.Count - 1; i >= 0; i--)
             {
-                stack.Children.RemoveAt(indexs[i]);
+                stack.Children.RemoveAt(indexes[i]);
             }
 
             if (_viewmodel.Sklady.Count > 0)
@@ -61,13 +61,13 @@ namespace Torravio.Mobile.Demo.Views
             DetailView.ForceLayout();
         }
 
-        public ItemDetailPage(ItemDetailViewModel model, ItemsViewModel model2)
+        public ItemDetailPage(ItemDetailViewModel model, ItemsViewModel itemsModel)
         {
             InitializeComponent();
 
             BindingContext = _viewmodel = model;
 
-            _itemsModel = model2;
+            _itemsModel = itemsModel;
 
             // The filter starts from the list page's setting, so the loop below must run after
             // this assignment.

@@ -54,7 +54,7 @@ namespace Torravio.Mobile.Demo.Views
         {
             // Loading runs only while poprve is true; every handler that wants a reload sets it to
             // true before calling OnAppearing.
-            if (_viewModel.poprve == true)
+            if (_viewModel.poprve)
             {
                 base.OnAppearing();
                 if (await Permissions.CheckStatusAsync<Permissions.Camera>() != PermissionStatus.Granted)
@@ -99,7 +99,7 @@ namespace Torravio.Mobile.Demo.Views
         {
             popup.IsOpen = false;
             // The popup is closed first so the modal scanner is not covered by it.
-            Navigation.PushModalAsync(new ScanPage((x =>
+            Navigation.PushModalAsync(new ScanPage(x =>
             {
                 // The scan callback may arrive off the UI thread; the data store switch,
                 // preference write and reload are marshalled to the main thread.
@@ -112,7 +112,7 @@ namespace Torravio.Mobile.Demo.Views
                     _viewModel.OnAppearing(null);
 
                 });
-            })));
+            }));
         }
 
         private async void PouzitPopup_Clicked(object sender, EventArgs e)
