@@ -16,7 +16,7 @@ namespace Torravio.Mobile.Inventura.Droid
         const string DataWedgeAction = "com.symbol.datawedge.api.ACTION";
         const string ProfileName = "TorravioInventura";
 
-        public event BarcodeReaDelegate BarcodeRead;
+        public event BarcodeReadDelegate BarcodeRead;
 
         public ZebraBarcodeReaderService()
         {

@@ -8,7 +8,7 @@ public sealed class StandInScanner : IBarcodeReaderService
 {
     private bool _paused;
 
-    public event BarcodeReaDelegate? BarcodeRead;
+    public event BarcodeReadDelegate? BarcodeRead;
 
     public void Pause() => _paused = true;
     public void Resume() => _paused = false;

@@ -24,7 +24,7 @@ namespace Torravio.Mobile.Inventura
         /// Second client with a 2-second timeout, used for search and saving so that they fail fast
         /// instead of blocking the UI.
         /// </summary>
-        HttpClient Client2 = new HttpClient();
+        HttpClient FastClient = new HttpClient();
 
         bool issaving;
 
@@ -33,8 +33,8 @@ namespace Torravio.Mobile.Inventura
             // The server is a device setting, like the user and the stock-taking below.
             var server = Preferences.Get("server", "https://inventory-api.example");
             Client.BaseAddress = new Uri(server);
-            Client2.BaseAddress = new Uri(server);
-            Client2.Timeout = new TimeSpan(0, 0, 2);
+            FastClient.BaseAddress = new Uri(server);
+            FastClient.Timeout = new TimeSpan(0, 0, 2);
         }
 
         public async Task NactiKatalogAsync(int inventura)
@@ -93,12 +93,12 @@ namespace Torravio.Mobile.Inventura
                 if (string.IsNullOrWhiteSpace(filter))
                     return null;
                 var url = $"api/katalog?oid={inventura}&filter={Uri.EscapeDataString(filter)}";
-                var response = await Client2.GetStringAsync(url); //2-sekundový timeout
+                var response = await FastClient.GetStringAsync(url); //2-sekundový timeout
                 var oids = JsonConvert.DeserializeObject<int[]>(response);
 
                 return oids;
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -125,7 +125,7 @@ namespace Torravio.Mobile.Inventura
                 };
                 var s = JsonConvert.SerializeObject(u);
                 var content = new StringContent(s, Encoding.UTF8, "application/json");
-                var response = await Client2.PostAsync($"api/inventura", content);
+                var response = await FastClient.PostAsync("api/inventura", content);
                 if (response.StatusCode == HttpStatusCode.OK && response.Content != null)
                 {
                     var os = await response.Content.ReadAsStringAsync();
@@ -176,17 +176,12 @@ namespace Torravio.Mobile.Inventura
             var inv = JsonConvert.DeserializeObject<inventuraUzivatele>(response);
             // Every catalogue product gets a line, even one with no count line on the server;
             // those keep Oid 0.
-            var novyslovnik = katalog.Values.Select(x =>
+            var novyslovnik = katalog.Values.Select(x => new RadekInventury()
             {
-                var obsah = new RadekInventury()
-                {
-                    Oid = 0,
-                    ProduktOid = x.Oid,
-                    PocetKrabic = x.Krabice?.Count() ?? 0,
-                    produkt = x
-                };
-                              
-                return obsah;
+                Oid = 0,
+                ProduktOid = x.Oid,
+                PocetKrabic = x.Krabice?.Count() ?? 0,
+                produkt = x
             }).ToDictionary(x => x.ProduktOid);
             // Entries already on the device, grouped per product so each product line receives its
             // user lines.
@@ -244,7 +239,7 @@ namespace Torravio.Mobile.Inventura
 
         public async Task<List<SettingsPage.Uzivatel>> GetUsersAsync()
         {
-            var url = $"api/inventura/getUsers";
+            var url = "api/inventura/getUsers";
             var response = await Client.GetStringAsync(url); //long timeout
             var users = JsonConvert.DeserializeObject<List<SettingsPage.Uzivatel>>(response);
             return users;
@@ -252,7 +247,7 @@ namespace Torravio.Mobile.Inventura
 
         public async Task<List<InventuraUzivateleHlavicka>> GetStockTakingsAsync()
         {
-            var url = $"api/inventura/getStockTakings";
+            var url = "api/inventura/getStockTakings";
             var response = await Client.GetStringAsync(url); //long timeout
             var inventury = JsonConvert.DeserializeObject<List<InventuraUzivateleHlavicka>>(response);
             return inventury;
@@ -282,7 +277,7 @@ namespace Torravio.Mobile.Inventura
         /// <summary>
         /// Získá dané RadekInventury a RadekInventuryUzivatele podle vyhledání - nejdříve v katalogu inventuru, případně načte z API
         /// </summary>
-        internal async Task<(RadekInventury radek, RadekInventuryUzivatele radek2)> Vyhledej(vyhledanyProdukt v, InventuraApiStore api)
+        internal async Task<(RadekInventury radek, RadekInventuryUzivatele radekUzivatele)> Vyhledej(vyhledanyProdukt v, InventuraApiStore api)
         {
             // Indexes are built on first search; lines added later in this method do not enter
             // them, so the next search for the same product creates another line.

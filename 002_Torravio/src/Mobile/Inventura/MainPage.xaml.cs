@@ -55,7 +55,7 @@ namespace Torravio.Mobile.Inventura
                     zebra.BarcodeRead += Zebra_BarcodeRead;
                 }
 
-                // Loads only when there is no Inventura. ToolbarItem_Clicked clears it, so
+                // Loads only when there is no Inventura. Settings_Clicked clears it, so
                 // returning from settings reloads the data.
                 if (Inventura == null)
                 {
@@ -90,7 +90,7 @@ namespace Torravio.Mobile.Inventura
         /// A miss, a null Inventura or any exception ends in the error beep instead of an alert, so
         /// scanning keeps working.
         /// </summary>
-        public async Task PridejPorodukt(vyhledanyProdukt v)
+        public async Task PridejProdukt(vyhledanyProdukt v)
         {
             try
             {
@@ -114,9 +114,9 @@ namespace Torravio.Mobile.Inventura
                                 ClosePopup();
                             }
                         }
-                        // When the lookup matched a specific box (radek2), opening the popup also
+                        // When the lookup matched a specific box (radekUzivatele), opening the popup also
                         // saves +1 for that box.
-                        await ShowPopupAsync(hledat.radek, hledat.radek2);
+                        await ShowPopupAsync(hledat.radek, hledat.radekUzivatele);
                     }
                     else
                     {
@@ -137,7 +137,7 @@ namespace Torravio.Mobile.Inventura
                 // A null result or a non-positive produktOid counts as not found.
                 if (s?.produktOid > 0)
                 {
-                    await PridejPorodukt(s);
+                    await PridejProdukt(s);
                 }
                 else
                 {
@@ -153,7 +153,7 @@ namespace Torravio.Mobile.Inventura
         /// <summary>
         /// Tapping a row opens its detail without saving anything.
         /// </summary>
-        async void TapGestureRecognizer_Tapped(System.Object sender, System.EventArgs e)
+        async void Radek_Tapped(System.Object sender, System.EventArgs e)
         {
             try
             {
@@ -229,7 +229,7 @@ namespace Torravio.Mobile.Inventura
             }
         }
 
-        void SimpleButton_Clicked(System.Object sender, System.EventArgs e)
+        void Ok_Clicked(System.Object sender, System.EventArgs e)
         {
             ClosePopup();
         }
@@ -238,7 +238,7 @@ namespace Torravio.Mobile.Inventura
         {
         }
 
-        async void SimpleButton_Clicked_1(System.Object sender, System.EventArgs e)
+        async void Plus_Clicked(System.Object sender, System.EventArgs e)
         {
             var s = (sender as SimpleButton);
             if (s != null)
@@ -252,7 +252,7 @@ namespace Torravio.Mobile.Inventura
             }
         }
 
-        async void SimpleButton_Clicked_2(System.Object sender, System.EventArgs e)
+        async void Minus_Clicked(System.Object sender, System.EventArgs e)
         {
             var s = (sender as SimpleButton);
             if (s != null)
@@ -301,7 +301,7 @@ namespace Torravio.Mobile.Inventura
         {
         }
 
-        void SimpleButton_Clicked_3(System.Object sender, System.EventArgs e)
+        void ClearSearch_Clicked(System.Object sender, System.EventArgs e)
         {
             radky.FilterExpression = new BinaryOperator("Ukazovat", true);
             searchbar.Text = null;
@@ -319,14 +319,14 @@ namespace Torravio.Mobile.Inventura
                 {
                     if (api?.katalog != null)
                     {
-                        _Katalog = api.katalog.Values.ToArray()??new produktInventury[0];
+                        _Katalog = api.katalog.Values.ToArray();
                     }
                 }
                 return _Katalog;
             }
         }
         produktInventury[] _Katalog;
-        async void TapGestureRecognizer_Tapped_1(System.Object sender, System.EventArgs e)
+        async void KatalogProdukt_Tapped(System.Object sender, System.EventArgs e)
         {
             try
             {
@@ -338,7 +338,7 @@ namespace Torravio.Mobile.Inventura
                     {
                         // Closes the search popup before the detail popup opens.
                         hledani.IsOpen = false;
-                        await PridejPorodukt(new vyhledanyProdukt { produktOid = p.Oid });
+                        await PridejProdukt(new vyhledanyProdukt { produktOid = p.Oid });
                     }
 
                 }
@@ -349,7 +349,7 @@ namespace Torravio.Mobile.Inventura
             }
         }
 
-        void SimpleButton_Clicked_4(System.Object sender, System.EventArgs e)
+        void Katalog_Clicked(System.Object sender, System.EventArgs e)
         {
             searchbar.Unfocus();
             hledani.IsOpen = true;
@@ -383,7 +383,7 @@ namespace Torravio.Mobile.Inventura
             }
         }
 
-        async void Button_Clicked(System.Object sender, System.EventArgs e)
+        async void ReportError_Clicked(System.Object sender, System.EventArgs e)
         {
             if (Radek!=null)
             {
@@ -410,7 +410,7 @@ namespace Torravio.Mobile.Inventura
         {
         }
 
-        void ToolbarItem_Clicked(System.Object sender, System.EventArgs e)
+        void Settings_Clicked(System.Object sender, System.EventArgs e)
         {
             // Clearing these makes the next OnAppearing load the catalogue and inventory again.
             api.katalog = null;
