@@ -9,7 +9,7 @@ namespace Torravio.Mobile.Inventura.Droid
         /// <summary>
         /// One shared generator at full volume on the notification stream.
         /// </summary>
-        static ToneGenerator toneGen1 = new ToneGenerator(Android.Media.Stream.Notification, 100);
+        static ToneGenerator toneGenerator = new ToneGenerator(Android.Media.Stream.Notification, 100);
         public void Beep(int number, bool warning)
         {
             try
@@ -19,7 +19,7 @@ namespace Torravio.Mobile.Inventura.Droid
 
                 // The tone lasts number times 250 ms, or 500 ms for warnings; three warning beeps
                 // give 1500 ms.
-                toneGen1.StartTone(sound, number * time);
+                toneGenerator.StartTone(sound, number * time);
             }
             catch { }
         }
