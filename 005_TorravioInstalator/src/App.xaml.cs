@@ -47,10 +47,10 @@ public partial class App
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        // Passing true requests ownership of the named mutex. TByloSpusteno is false when another
+        // Passing true requests ownership of the named mutex. createdNew is false when another
         // process already holds that name. The static field keeps the mutex alive for the life of
         // the process.
-        Mutex = new Mutex(true, MutexName, out Boolean TByloSpusteno);
+        Mutex = new Mutex(true, MutexName, out Boolean createdNew);
 
         // Capture the start directory before switching. Relative paths used later, such as Logs
         // and A.ico, then resolve next to the executable.
@@ -80,8 +80,8 @@ public partial class App
             }
         }
 
-        // 2. Fallback: Zamykání překrytí (Zabrání dvojitému spuštění .exe)
-        if (!TByloSpusteno)
+        // Fallback: Zamykání překrytí (Zabrání dvojitému spuštění .exe)
+        if (!createdNew)
         {
             // The value 1 is the Win32 show-normal command. This title must match the Title in
             // MainWindow.xaml, or the running launcher is not brought forward.

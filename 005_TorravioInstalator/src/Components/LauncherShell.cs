@@ -172,11 +172,11 @@ public class LauncherShell : ComponentBase, IDisposable
 
     protected override void OnAfterRender(bool firstRender)
     {
-        var size = (ProfilesMode ? WideWidth : NarrowWidth,
-            AdminLoginMode ? AdminLoginHeight : WindowHeight);
+        var size = (Width: ProfilesMode ? WideWidth : NarrowWidth,
+            Height: AdminLoginMode ? AdminLoginHeight : WindowHeight);
         if (size == _windowSize && !firstRender) return;
         _windowSize = size;
-        Host.ResizeWindow(size.Item1, size.Item2);
+        Host.ResizeWindow(size.Width, size.Height);
     }
 
     protected override async Task OnInitializedAsync()

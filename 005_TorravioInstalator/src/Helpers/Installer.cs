@@ -443,9 +443,9 @@ namespace Torravio.Instalator.Helpers
             {
                 var localMD5 = HashHelper.GetHashFromFile(localVersionFilePath);
 
-                var timeHashString = fileInfoDto.Hash.Split('-');
+                var hashParts = fileInfoDto.Hash.Split('-');
 
-                var serverMD5 = timeHashString.Select(x => Convert.ToByte(x, 16)).ToArray();
+                var serverMD5 = hashParts.Select(x => Convert.ToByte(x, 16)).ToArray();
 
                 if (localMD5.SequenceEqual(serverMD5))
                 {
