@@ -21,21 +21,23 @@ public class ProfilePicker : ComponentBase
     private int _activeIndex = -1;
 
     private string T(string key) => LauncherLocalization.T(Language, key);
-    private List<UserProperties> FilteredProfiles
-    {
-        get
-        {
-            // Splitting on null splits on any whitespace. Every term must appear somewhere in
-            // name, database or login, in any order, ignoring case. For example, "acme adm"
-            // matches Name "Acme" with Login "admin".
-            var terms = _query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            if (terms.Length == 0) return Profiles.ToList();
+    private List<UserProperties> FilteredProfiles => Filter(Profiles, _query);
 
-            return Profiles
-                .Where(profile => terms.All(term =>
-                    ProfileSearchText(profile).Contains(term, StringComparison.CurrentCultureIgnoreCase)))
-                .ToList();
-        }
+    /// <summary>
+    /// The profiles that match a search text; ProfilesPanel's search uses it too.
+    /// </summary>
+    internal static List<UserProperties> Filter(IEnumerable<UserProperties> profiles, string query)
+    {
+        // Splitting on null splits on any whitespace. Every term must appear somewhere in
+        // name, database or login, in any order, ignoring case. For example, "acme adm"
+        // matches Name "Acme" with Login "admin".
+        var terms = query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (terms.Length == 0) return profiles.ToList();
+
+        return profiles
+            .Where(profile => terms.All(term =>
+                ProfileSearchText(profile).Contains(term, StringComparison.CurrentCultureIgnoreCase)))
+            .ToList();
     }
 
     private string? ActiveOptionId

@@ -23,18 +23,8 @@ public class ProfilesPanel : ComponentBase
     private string T(string key) => LauncherLocalization.T(Language, key);
     private Properties Current => Store.Current;
 
-    /// <summary>Every term must appear in the label, database or login, ignoring case.</summary>
-    private List<UserProperties> FilteredProfiles
-    {
-        get
-        {
-            var terms = _query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            return Current.Users
-                .Where(profile => terms.All(term =>
-                    $"{profile.Label} {profile.Database} {profile.Login}".Contains(term, StringComparison.CurrentCultureIgnoreCase)))
-                .ToList();
-        }
-    }
+    /// <summary>Searched as in the login screen's profile picker.</summary>
+    private List<UserProperties> FilteredProfiles => ProfilePicker.Filter(Current.Users, _query);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
