@@ -68,21 +68,9 @@ public class ProfilesPanel : ComponentBase
         builder.AddAttribute(25, "value", _query);
         builder.AddAttribute(26, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => _query = e.Value?.ToString() ?? string.Empty));
         builder.CloseElement();
-        builder.OpenElement(27, "button");
-        builder.AddAttribute(28, "type", "button");
-        builder.AddAttribute(29, "class", "lx-btn lx-btn--primary lx-add-profile");
-        builder.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenEditor(null)));
-        builder.AddContent(31, T("AddProfile"));
-        builder.CloseElement();
+        AddButton(builder, 27, "lx-btn lx-btn--primary lx-add-profile", T("AddProfile"), () => { OpenEditor(null); return Task.CompletedTask; });
         if (Current.DefaultUser is not null)
-        {
-            builder.OpenElement(32, "button");
-            builder.AddAttribute(33, "type", "button");
-            builder.AddAttribute(34, "class", "lx-btn lx-back");
-            builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnBack.InvokeAsync()));
-            builder.AddContent(36, T("Back"));
-            builder.CloseElement();
-        }
+            AddButton(builder, 32, "lx-btn lx-back", T("Back"), () => OnBack.InvokeAsync());
         builder.CloseElement();
 
         var profiles = FilteredProfiles;
